@@ -42,7 +42,7 @@ internal static class Fonts
                 if (has) continue;   // там уже есть русские буквы
 
                 var fb = Fallback(fa.name);
-                if (fb == null) { Main.Log.Warning("Нет запасного шрифта для " + fa.name); continue; }
+                if (fb == null) { Done.Remove(fa.GetInstanceID()); Main.Log.Warning("Нет запасного шрифта для " + fa.name); continue; }
                 fa.fallbackFontAssetTable ??= new Il2CppSystem.Collections.Generic.List<TMP_FontAsset>();
                 fa.fallbackFontAssetTable.Insert(0, fb);
                 Main.Log.Msg("Кириллица для " + fa.name + ": " + fb.name);
@@ -129,7 +129,8 @@ internal static class Fonts
             fa.hideFlags = UnityEngine.HideFlags.HideAndDontSave;
             Done.Add(fa.GetInstanceID());
         }
-        Made[src] = fa;
+        // шрифт игры мог ещё не загрузиться: его отсутствие не запоминаем
+        if (fa != null || src.Contains(':')) Made[src] = fa;
         return fa;
     }
 

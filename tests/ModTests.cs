@@ -23,6 +23,7 @@ public class ModTests
         image Logo 256x128 ff8800
         material Logo 256x128 f08808
         image Logo 256x128 2040ff
+        image Sign 64x32 2040ff
         """));
 
     private static (string log, string dir) Run(string scene, string cfg = "")
@@ -41,7 +42,7 @@ public class ModTests
 
     [Fact]
     public void Start() =>
-        Assert.Contains("[Schedule_I:_Русификатор] Перевод загружен: 6 строк, 2 шаблонов, 1 картинок. Версия 0.2.0", Scene.Value.log);
+        Assert.Contains("[Schedule_I:_Русификатор] Перевод загружен: 6 строк, 2 шаблонов, 2 картинок. Версия 0.2.0", Scene.Value.log);
 
     [Fact]
     public void TextsSetAtRunTime()
@@ -74,7 +75,7 @@ public class ModTests
         Assert.Contains("font ComicNeue-Regular SDF => CyreTix_Pangolin-Regular.ttf\n", log);
         Assert.Contains("font Roboto SDF => CyreTix_OpenSans-SemiBold\n", log);
         Assert.Contains("font Arial Cyrillic SDF|АБВЖ => \n", log);
-        Assert.Contains("Кириллица для Roboto SDF: CyreTix_OpenSans-SemiBold", log);
+        Assert.Contains("Кириллица для Roboto SDF: CyreTix_OpenSans-SemiBold", log);   // шрифт игры загрузился позже
     }
 
     [Fact]
@@ -84,6 +85,7 @@ public class ModTests
         Assert.Contains("image Logo 256x128 ff8800 => 256x128 ffffff", log);    // на месте
         Assert.Contains("material Logo 256x128 f08808 => 256x128 ffffff", log); // новая текстура в материале
         Assert.Contains("image Logo 256x128 2040ff => 256x128 2040ff", log);    // цвет далеко от сигнатуры
+        Assert.Contains("image Sign 64x32 2040ff => 64x32 ffffff", log);        // без сигнатуры: при любом цвете
         Assert.Contains("Картинок заменено: 1", log);
     }
 

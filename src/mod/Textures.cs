@@ -173,8 +173,8 @@ namespace CyreTix
             foreach (var v in list)
             {
                 if (v.w != t.width || v.h != t.height) continue;
-                if (!Sig.TryGetValue(v.res, out int c2)) continue;
-                float dd = Math.Abs(((c2 >> 16) & 255) - r) + Math.Abs(((c2 >> 8) & 255) - g) + Math.Abs((c2 & 255) - b);
+                // без сигнатуры вариант подходит при любом цвете
+                float dd = !Sig.TryGetValue(v.res, out int c2) ? 0f : Math.Abs(((c2 >> 16) & 255) - r) + Math.Abs(((c2 >> 8) & 255) - g) + Math.Abs((c2 & 255) - b);
                 if (dd < bb) { bb = dd; bf = v.res; }
             }
             bd = bb;

@@ -49,7 +49,7 @@ foreach (var line in File.ReadAllLines(args[1]))
             state = () => string.Join(", ", f.fallbackFontAssetTable?.Select(x => x.name) ?? []);
             break;
         case "unityfont":
-            new Font { name = v };
+            later.Add(() => new Font { name = v });   // шрифт игры грузится после сцены
             state = () => "";
             break;
         case "image" or "material":
