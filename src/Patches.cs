@@ -27,7 +27,7 @@ internal static class Patches
     {
         var was = sourceText;
         sourceText = Translator.Get(sourceText!);
-        Remember(__instance, was!, sourceText);
+        Remember(__instance, was, sourceText);
     }
 
     // если перевод длиннее оригинала, счётчик видимых символов (эффект печати)
@@ -72,15 +72,15 @@ internal static class Patches
             var id = t.GetInstanceID();
             if (!BaseSize.TryGetValue(id, out var baseSize)) BaseSize[id] = baseSize = t.fontSize;
             t.fontSize = baseSize;
-            var wet = t.GetPreferredValues(ru).x;
+            var ruWidth = t.GetPreferredValues(ru).x;
             // у TextMeshPro сравниваем с шириной оригинала, в интерфейсе — ещё и с шириной рамки
-            if (mesh) { var narrow = t.GetPreferredValues(en).x; if (narrow > 0 && wet > narrow * 1.02f) t.fontSize = baseSize * narrow / wet; }
+            if (mesh) { var enWidth = t.GetPreferredValues(en).x; if (enWidth > 0 && ruWidth > enWidth * 1.02f) t.fontSize = baseSize * enWidth / ruWidth; }
             else
             {
                 var width = t.rectTransform.rect.width;
-                var dry = Math.Max(width, t.GetPreferredValues(en).x);
-                if (width > 1 && wet > dry * 1.02f)
-                    t.fontSize = Math.Max(baseSize * 0.6f, baseSize * dry / wet);
+                var room = Math.Max(width, t.GetPreferredValues(en).x);
+                if (width > 1 && ruWidth > room * 1.02f)
+                    t.fontSize = Math.Max(baseSize * 0.6f, baseSize * room / ruWidth);
             }
         }
         catch { }

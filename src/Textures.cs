@@ -106,9 +106,9 @@ namespace CyreTix
             int id = t.GetInstanceID();
             if (Done.Contains(id) || Seen.Contains(id)) return false;
             if (!ByName.TryGetValue(t.name, out var list)) { Seen.Add(id); return false; }   // неизвестное имя
-            bool atOrig = false;
-            foreach (var it in list) if (it.w == t.width && it.h == t.height) { atOrig = true; break; }
-            if (!atOrig) { Seen.Add(id); return false; }                                      // размер не совпал ни с одним вариантом
+            bool sizeFits = false;
+            foreach (var it in list) if (it.w == t.width && it.h == t.height) { sizeFits = true; break; }
+            if (!sizeFits) { Seen.Add(id); return false; }                                    // размер не совпал ни с одним вариантом
             string file = ByColor(t, list, out float bd);
             if (file == null || bd > MaxColorDist) { Done.Add(id); return false; }
             try
